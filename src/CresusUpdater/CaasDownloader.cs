@@ -40,8 +40,8 @@ namespace CresusUpdater
             var userName    = Environment.UserName.ToLowerInvariant ();
             var computerName = Environment.MachineName.ToLowerInvariant ();
 
-            var url = string.Format ("https://www.quanotra.ch/dynamics/caas-query.php?IUC={0}&UN={1}&CA={2}&MN={3}",
-                    iuc, userName, Program.CaasIDNumber, computerName);
+            var url = string.Format ("{0}/dynamics/caas-query.php?IUC={1}&UN={2}&CA={3}&MN={4}",
+                    Program.ServerUrl, iuc, userName, Program.CaasIDNumber, computerName);
 
             CaasInfo.QueryUrl = url;
 

@@ -22,8 +22,7 @@ namespace CresusUpdater
         {
             var buffer = new StringBuilder ();
 
-            // This line has no line break, so the RootDirPath entry follows on the same line.
-            buffer.AppendFormat ("DateTime: {0:s}", DateTime.Now);
+            buffer.AppendFormat ("DateTime: {0:s}\r\n", DateTime.Now);
             buffer.AppendFormat ("RootDirPath: {0}\r\n", CaasInfo.RootDirPath);
             buffer.AppendFormat ("LicenseFilePath: {0}\r\n", CaasInfo.LicenseFilePath);
             buffer.AppendFormat ("IUC: {0}\r\n", CaasInfo.IUC);

@@ -17,7 +17,7 @@ namespace CresusUpdater
 
             // The template is loaded once per form; the product section markers must be present in
             // it, or the extraction methods fail.
-            this.htmlTemplate = WebReader.ReadTemplate (string.Format("https://www.quanotra.ch/load/updater-template-01{0}.htm", Program.LanguageSuffix), true);
+            this.htmlTemplate = WebReader.ReadTemplate (string.Format("{0}/load/updater-template-01{1}.htm", Program.ServerUrl, Program.LanguageSuffix), true);
 
             // Loads a blank page first so Document exists and can be initialised before content is
             // set.
@@ -106,7 +106,7 @@ namespace CresusUpdater
             // over the update list; each shows the form and stops.
             if (userMessages != null)
             {
-                var url = string.Format("https://www.quanotra.ch/load/updater-message{0}.htm", Program.LanguageSuffix);
+                var url = string.Format("{0}/load/updater-message{1}.htm", Program.ServerUrl, Program.LanguageSuffix);
 
                 var template = WebReader.ReadTemplate(url, true);
                 var page = template.Replace("$message$", userMessages);

@@ -91,13 +91,20 @@ namespace CresusUpdater
             }
             else
             {
+                // The copy is started before the single-instance check, so that this process does
+                // not hold the semaphore when the copy takes it.
+                if (Program.ForceCopy && Program.CopiedFrom == null)
+                {
+                    Program.RestartFromTempCopy (args, exeFullName, process);
+                }
+
                 // The single-instance check happens before any update work, so a second launch
                 // exits with 0 before touching settings or the network.
                 Program.AvoidMultipleInstances();
 
                 Program.ProcessUpdate();
 
-                errorCode = ReturnCode.Success;
+                errorCode = ReturnCode.OK;
             }
 
             return (int)errorCode;
@@ -221,7 +228,7 @@ namespace CresusUpdater
                 errorCode = modifier.SetRegistryValues (data, out errorMessages);
             }
 
-            if (errorCode != ReturnCode.Success)
+            if (errorCode != ReturnCode.OK)
             {
                 ShowErrorMessage (errorCode, errorMessages, moreInfo);
             }
@@ -352,6 +359,10 @@ namespace CresusUpdater
                         case "-force-update":
                             Program.ForceUpdate = true;
                             break;
+
+                        case "-force-copy":
+                            Program.ForceCopy = true;
+                            break;
                     }
                 }
             }
@@ -383,6 +394,11 @@ namespace CresusUpdater
             }
 
             string machineId = SoftwareUpdate.GetMachineFingerprint ();
+
+            // The history files are uploaded in the background; WaitForUpload waits for it.
+            TelemetryCollector collector = new TelemetryCollector ();
+            collector.Collect ();
+            System.Threading.ThreadPool.QueueUserWorkItem (x => collector.UploadData (machineId));
             
             TelemetryCollector.CollectSoftwares (updates, machineId);
             TelemetryCollector.WaitForUpload ();
@@ -596,7 +612,7 @@ namespace CresusUpdater
         /// </summary>
         private static void ProcessNotificationMessage()
         {
-            string template = WebReader.ReadTemplate($"https://www.updater-news.example/load/updater-notification{Program.LanguageSuffix}.htm", false);
+            string template = WebReader.ReadTemplate($"{Program.ServerUrl}/load/updater-notification{Program.LanguageSuffix}.htm", false);
 
             if (template == null)
             {
@@ -663,6 +679,12 @@ namespace CresusUpdater
         }
 
         public static bool ForceUpdate
+        {
+            get;
+            set;
+        }
+
+        public static bool ForceCopy
         {
             get;
             set;
@@ -735,6 +757,18 @@ namespace CresusUpdater
             get
             {
                 return "HKEY_CURRENT_USER\\Software\\" + Program.RegUserPath + "\\Licensing";
+            }
+        }
+
+        /// <summary>
+        /// Address of the update, licence and telemetry server; the environment variable
+        /// CRESUS_UPDATER_SERVER replaces the public one.
+        /// </summary>
+        public static string ServerUrl
+        {
+            get
+            {
+                return Environment.GetEnvironmentVariable ("CRESUS_UPDATER_SERVER") ?? "https://www.quanotra.ch";
             }
         }
 

@@ -390,5 +390,7 @@ namespace CresusUpdater
         }
 
         static readonly Semaphore semaphore = new Semaphore (0, 1);
+
+        private readonly List<HistoryInfo> infos;
     }
 }

@@ -61,7 +61,7 @@ namespace CresusUpdater
                 catch (WebException ex)
                 {
                     //  This might be a 400, in which case we produce a valid result
-                    detailedError += ErrorMessages.WithProxy + " " + ex.Message + "\r\n";
+                    detailedError += ErrorMessages.WithoutProxy + " " + ex.Message + "\r\n";
                     var httpWebResponse = ex.Response as HttpWebResponse;
 
                     // A response object means the server answered, so its status is final and no
