@@ -19,7 +19,7 @@ namespace CresusUpdater.Tests
             Assert.Equal (0, code);
             Assert.True (File.Exists (Path.Combine (box.Temp, "CresusUpdaterX.exe")));
             Assert.True (File.Exists (Path.Combine (box.Temp, "de", "CresusUpdaterX.resources.dll")));
-            Assert.Contains (Path.Combine (box.Temp, "CresusUpdaterX.exe") + " -copied-from=", output);
+            Assert.True (output.Contains (Path.Combine (box.Temp, "CresusUpdaterX.exe") + " -copied-from="), output);
         }
 
         [Fact]

@@ -45,12 +45,14 @@ namespace CresusUpdater.Tests
                 RedirectStandardError = true,
             });
 
+            // The handler touches no static member: it would wait for the end of this constructor.
+            var log = StandIn.log;
             var ready = new ManualResetEventSlim ();
             server.OutputDataReceived += (sender, e) =>
             {
-                lock (StandIn.Log)
+                lock (log)
                 {
-                    StandIn.Log.Add (e.Data ?? "");
+                    log.Add (e.Data ?? "");
                 }
 
                 ready.Set ();
@@ -64,7 +66,7 @@ namespace CresusUpdater.Tests
         public static string Root { get; }
         public static string Url { get; }
         public static string Telemetry { get; }
-        public static readonly List<string> Log = new List<string> ();
+        static readonly List<string> log = new List<string> ();
 
         public static string NewFolder()
         {
@@ -75,9 +77,9 @@ namespace CresusUpdater.Tests
 
         public static bool Logged(string text)
         {
-            lock (StandIn.Log)
+            lock (StandIn.log)
             {
-                return StandIn.Log.Any (x => x.Contains (text));
+                return StandIn.log.Any (x => x.Contains (text));
             }
         }
     }
