@@ -43,6 +43,11 @@ namespace CresusUpdater.Tests
             Assert.Equal (ReturnCode.NoLicense, code);
             Assert.Null (data);
             Assert.StartsWith (StandIn.Url + "/dynamics/caas-query.php?IUC=1234-5678&", CaasInfo.QueryUrl);
+
+            CaasInfo.Dump ();
+            string log = File.ReadAllText (Path.Combine (Path.GetTempPath (), "caasinfo.log"));
+            Assert.Contains ("\r\nRootDirPath: " + Program.WorkingDir + "\r\n", log);
+            Assert.Contains ("\r\n904 no licence for this IUC\r\n", log);
         }
 
         [Fact]
