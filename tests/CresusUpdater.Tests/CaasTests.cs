@@ -68,11 +68,7 @@ namespace CresusUpdater.Tests
         public void UnreachableServerIsAWebServiceError()
         {
             Program.WorkingDir = WorkingDir ("IUC: 1234\n");
-            var probe = new System.Net.Sockets.TcpListener (System.Net.IPAddress.Loopback, 0);
-            probe.Start ();
-            string closed = "http://127.0.0.1:" + ((System.Net.IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop ();
-            Environment.SetEnvironmentVariable ("CRESUS_UPDATER_SERVER", closed);
+            Environment.SetEnvironmentVariable ("CRESUS_UPDATER_SERVER", "http://127.0.0.1:" + StandIn.FreePort ());
 
             try
             {

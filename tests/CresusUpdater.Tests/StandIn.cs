@@ -28,11 +28,7 @@ namespace CresusUpdater.Tests
                 StandIn.Root = Path.GetDirectoryName (StandIn.Root.TrimEnd ('/'));
             }
 
-            var probe = new TcpListener (IPAddress.Loopback, 0);
-            probe.Start ();
-            int port = ((IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop ();
-
+            int port = StandIn.FreePort ();
             StandIn.Url = "http://127.0.0.1:" + port;
             StandIn.Telemetry = StandIn.NewFolder ();
             Environment.SetEnvironmentVariable ("CRESUS_UPDATER_SERVER", StandIn.Url);
@@ -67,6 +63,15 @@ namespace CresusUpdater.Tests
         public static string Url { get; }
         public static string Telemetry { get; }
         static readonly List<string> log = new List<string> ();
+
+        public static int FreePort()
+        {
+            var probe = new TcpListener (IPAddress.Loopback, 0);
+            probe.Start ();
+            int port = ((IPEndPoint) probe.LocalEndpoint).Port;
+            probe.Stop ();
+            return port;
+        }
 
         public static string NewFolder()
         {
@@ -156,10 +161,10 @@ namespace CresusUpdater.Tests
         /// Waits for the end of the program and of every process that holds its output (the temp
         /// copy of -force-copy too); returns the exit code and what they wrote.
         /// </summary>
-        public (int, string) Finish((Process, Task<string>) run, int seconds = 60)
+        public (int, string) Finish((Process, Task<string>) run)
         {
             var (process, output) = run;
-            bool done = process.WaitForExit (seconds * 1000) && output.Wait (seconds * 1000);
+            bool done = process.WaitForExit (60000) && output.Wait (60000);
 
             if (!done)
             {
