@@ -160,8 +160,18 @@ namespace CresusUpdater
             string html = this.GenerateHtmlPage (updates);
 
             this.webBrowser.DocumentText = html;
-            // Writes the generated page to page.html in the current working directory.
-            File.WriteAllText ("page.html", html);
+            // Writes the generated page to page.html in the current working directory, when that
+            // folder can be written to.
+            try
+            {
+                File.WriteAllText ("page.html", html);
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
             this.Show ();
         }
 

@@ -199,7 +199,7 @@ namespace CresusUpdater
         {
             // The old licensing sub-key is removed only when the user path contains "Quanotra";
             // DeleteSubKey with false does not throw when the sub-key is absent.
-            if (Program.RegUserPath.Contains("Quanotra"))
+            if (Program.RegUserPath != null && Program.RegUserPath.Contains("Quanotra"))
             {
                 //  Delete the old licensing sub-key, if any.
                 using (RegistryKey licKey = Program.OpenSoftwareRegistryKey())
@@ -621,7 +621,7 @@ namespace CresusUpdater
 
             int idTagStart = template.IndexOf("[id:");
 
-            if (idTagStart > 0)
+            if (idTagStart >= 0)
             {
                 //  Search for the closing "]" of the ID block
                 int idTagEnd = template.IndexOf("]", idTagStart);

@@ -61,8 +61,8 @@ namespace CresusUpdater
 				return "";
 			}
 			
-			// Returns "..." when the value is missing from an existing key.
-			return (string) Registry.GetValue (this.registrySoftwarePath, this.registryInstallIDKey,   "...");
+			// Returns "..." when the value or its key is missing.
+			return (string) Registry.GetValue (this.registrySoftwarePath, this.registryInstallIDKey,   "...") ?? "...";
 		}
 
 		public bool CheckIfTerminalServerCompatible()
@@ -188,7 +188,7 @@ namespace CresusUpdater
 
 		private string GetInstalledVersion()
 		{
-			return (string) Registry.GetValue (this.registrySoftwarePath, "Version", "");
+			return (string) Registry.GetValue (this.registrySoftwarePath, "Version", "") ?? "";
 		}
 
 		private static string GetCleanVersion(string version)

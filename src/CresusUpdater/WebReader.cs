@@ -69,6 +69,7 @@ namespace CresusUpdater
                     if (httpWebResponse != null)
                     {
                         statusCode = httpWebResponse.StatusCode;
+                        httpWebResponse.Close();
 
                         return webContent;
                     }
@@ -101,6 +102,7 @@ namespace CresusUpdater
             {
                 // 404, 500, ...
                 detailedError += ErrorMessages.WithProxy + " " + ex.Message;
+                ex.Response?.Close();
             }
 
             return webContent;

@@ -62,6 +62,11 @@ namespace CresusUpdater.Tests
                 Assert.Equal (ReturnCode.NoLicenseFile, code);
                 Assert.Equal (Path.Combine (Program.WorkingDir, "Licensing", "cresus.lic"), error);
             }
+
+            // Started without -reguserpath, the program shows the error and ends with its code.
+            var (exitCode, _) = new Sandbox ().RunWindow ("Service", (window, height) => Sandbox.XDoTool ("key --window " + window + " Return"),
+                "-caasidentification=42", "-workingdir=" + WorkingDir (null), "-softwarename=Test");
+            Assert.Equal (ReturnCode.NoLicenseFile, (ReturnCode) exitCode);
         }
 
         [Fact]

@@ -210,7 +210,7 @@ namespace CresusUpdater.Tests
             Thread.Sleep (300);
         }
 
-        static string XDoTool(string args)
+        public static string XDoTool(string args)
         {
             var xdotool = Process.Start (new ProcessStartInfo ("xdotool", args)
             {

@@ -38,6 +38,12 @@ namespace CresusUpdater.Tests
             Assert.Contains ("Droit aux mises à jour échu depuis le", page);
             Assert.Contains ("\"Acheter une mise à jour\"", page);
             Assert.Contains ("rec:Compta|13.2.005|13.5.010|", box.Settings);
+
+            // Where page.html can't be written, the list is shown all the same.
+            File.Delete (box.PagePath);
+            Directory.CreateDirectory (box.PagePath);
+            (code, _) = box.RunWindow ("Mises", null, "-force-update");
+            Assert.Equal (0, code);
         }
 
         [Fact]
