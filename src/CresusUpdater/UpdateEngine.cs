@@ -91,18 +91,24 @@ namespace CresusUpdater
 
 					foreach (string text in lines)
 					{
-						if (text.StartsWith ("rec:"))
+						try
 						{
-							SoftwareRecord record = SoftwareRecord.Parse (text.Substring (4));
-							// A later line for the same UrlName replaces an earlier one.
-							this.records[record.UrlName] = record;
+							if (text.StartsWith ("rec:"))
+							{
+								SoftwareRecord record = SoftwareRecord.Parse (text.Substring (4));
+								// A later line for the same UrlName replaces an earlier one.
+								this.records[record.UrlName] = record;
+							}
+							else if (text.StartsWith ("warn-mode:"))
+							{
+								string[] items = text.Split (':');
+								// An unknown name throws; only this line is then skipped.
+								this.WarnMode = (WarnMode) Enum.Parse (typeof (WarnMode), items[1]);
+							}
 						}
-						else if (text.StartsWith ("warn-mode:"))
+						catch (Exception exception)
 						{
-							string[] items = text.Split (':');
-							// An unknown name throws. The outer catch then stops reading the
-							// remaining lines and the second settings file.
-							this.WarnMode = (WarnMode) Enum.Parse (typeof (WarnMode), items[1]);
+							Trace.WriteLine ("Exception: " + exception.Message);
 						}
 					}
 				}

@@ -132,7 +132,17 @@ namespace Quanotra.CresusUpdater
                 html = this.GenerateHtmlPage (updates);
 
                 this.webBrowser.DocumentText = html;
-                File.WriteAllText ("page.html", html);
+
+                try
+                {
+                    File.WriteAllText ("page.html", html);
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
 
                 this.Show();
             }

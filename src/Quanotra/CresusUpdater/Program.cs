@@ -28,7 +28,7 @@ namespace Quanotra.CresusUpdater
                 Trace.WriteLine (e.StackTrace);
             }
 
-            return 0;
+            return 1;
         }
       
         private static int SafeMain(string[] args)
@@ -151,11 +151,14 @@ namespace Quanotra.CresusUpdater
 
         private static ReturnCode ProcessCaasMode()
         {
-            if (Program.RegUserPath.Contains ("Quanotra"))
+            if ((Program.RegUserPath != null) && (Program.RegUserPath.Contains ("Quanotra")))
             {
                 using (RegistryKey software = Program.OpenSoftwareRegistryKey ())
                 {
-                    software.DeleteSubKey (Program.LicensingKeyName, false);
+                    if (software != null)
+                    {
+                        software.DeleteSubKey (Program.LicensingKeyName, false);
+                    }
                 }
             }
 
@@ -203,7 +206,7 @@ namespace Quanotra.CresusUpdater
             }
             catch
             {
-                //	Ignore all exceptions.
+                Environment.Exit (1);
             }
 
             StringBuilder buffer = new StringBuilder ();
@@ -462,7 +465,7 @@ namespace Quanotra.CresusUpdater
 
             int pos1 = message.IndexOf ("[id:");
 
-            if (pos1 > 0)
+            if (pos1 >= 0)
             {
                 int length = message.IndexOf ("]", pos1) - pos1 - 4;
 

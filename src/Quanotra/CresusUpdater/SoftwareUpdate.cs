@@ -69,9 +69,9 @@ namespace Quanotra.CresusUpdater
 			}
 			else
 			{
-				// A missing value yields "..."; a missing key path yields null.
+				// A missing value or key path yields "...".
 				var installID = Registry.GetValue (this.registrySoftwarePath, this.registryInstallIDKey, "...");
-				return (string) installID;
+				return (string) installID ?? "...";
 			}
 		}
 
@@ -181,7 +181,7 @@ namespace Quanotra.CresusUpdater
 		private string GetInstalledVersion()
 		{
 			var installedVersion = Registry.GetValue (this.registrySoftwarePath, "Version", "");
-			return (string) installedVersion;
+			return (string) installedVersion ?? "";
 		}
 
 		private static string GetCleanVersion(string version)

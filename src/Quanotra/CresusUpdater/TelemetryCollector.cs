@@ -144,6 +144,8 @@ namespace Quanotra.CresusUpdater
 						Trace.WriteLine (e.Message);
 					}
 				}
+
+				this.infos.Clear ();
 			}
 		}
 

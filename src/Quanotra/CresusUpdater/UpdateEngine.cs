@@ -74,16 +74,23 @@ namespace Quanotra.CresusUpdater
 
 					foreach (string text in File.ReadAllLines(this.settingsPath))
 					{
-						if (text.StartsWith("rec:"))
+						try
 						{
-							var record = SoftwareRecord.Parse(text.Substring(4));
-							// If a name appears again, the later line wins.
-							this.records[record.UrlName] = record;
+							if (text.StartsWith("rec:"))
+							{
+								var record = SoftwareRecord.Parse(text.Substring(4));
+								// If a name appears again, the later line wins.
+								this.records[record.UrlName] = record;
+							}
+							else if (text.StartsWith("warn-mode:"))
+							{
+								var mode = text.Split(':')[1];
+								this.WarnMode = (WarnMode) Enum.Parse(typeof (WarnMode), mode);
+							}
 						}
-						else if (text.StartsWith("warn-mode:"))
+						catch (Exception e)
 						{
-							var mode = text.Split(':')[1];
-							this.WarnMode = (WarnMode) Enum.Parse(typeof (WarnMode), mode);
+							Trace.WriteLine ("Exception: " + e.Message);
 						}
 					}
 				}

@@ -62,6 +62,7 @@ namespace Quanotra.CresusUpdater
 					{
 						// HttpWebResponse nous donne l'info manquante si disponible
 						statusCode = httpWebResponse.StatusCode;
+						httpWebResponse.Close ();
 						return content;
 					}
 					// Parfois la réponse manque, ce qui donne une WebException sans HttpStatusCode.
@@ -88,6 +89,7 @@ namespace Quanotra.CresusUpdater
 			catch (WebException ex)
 			{
 				detailedError += ErrorMessages.WithProxy + " " + ex.Message;
+				ex.Response?.Close ();
 			}
 
 			return content;
