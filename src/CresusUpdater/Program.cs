@@ -63,8 +63,6 @@ namespace CresusUpdater
             string process     = System.IO.Path.GetFileNameWithoutExtension(exeFullName);
 
             Program.ProcessCommandLineArguments(args);
-
-            Program.ProcessCommandLineArguments (args);
             
 			// Select the language suffix depending on the culture
 			if (System.Threading.Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName == "de")
