@@ -13,7 +13,7 @@ namespace Quanotra.CresusUpdater
         public NotificationForm()
         {
             this.InitializeComponent();
-            this.htmlTemplate = WebReader.ReadTemplate(String.Format("https://www.quanotra.ch/load/updater-template-01{0}.htm", Program.LanguageSuffix), withCountInPath: true);
+            this.htmlTemplate = WebReader.ReadTemplate(String.Format("https://www.quanotra.ch/load/updater-template-01{0}.htm", Program.LanguageSuffix), exitOnError: true);
             this.webBrowser.Navigate("about:blank");
 
             if (this.webBrowser.Document != null)
@@ -87,7 +87,7 @@ namespace Quanotra.CresusUpdater
 
             if (userMessages != null)
             {
-                html = WebReader.ReadTemplate(String.Format("https://www.quanotra.ch/load/updater-message{0}.htm", Program.LanguageSuffix), withCountInPath: true);
+                html = WebReader.ReadTemplate(String.Format("https://www.quanotra.ch/load/updater-message{0}.htm", Program.LanguageSuffix), exitOnError: true);
 
                 html = html.Replace("$message$", userMessages);
 

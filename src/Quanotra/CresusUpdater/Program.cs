@@ -456,7 +456,7 @@ namespace Quanotra.CresusUpdater
             //	inside the registry store. When we display the notification message, then
             //	we save the id marker on the machine; it will thus not be displayed again.
 
-            string message = WebReader.ReadTemplate(string.Format("https://www.quanotra.ch/load/updater-notification{0}.htm", Program.LanguageSuffix), withCountInPath: false);
+            string message = WebReader.ReadTemplate(string.Format("https://www.quanotra.ch/load/updater-notification{0}.htm", Program.LanguageSuffix), exitOnError: false);
 
             if (message == null)
             {

@@ -266,7 +266,7 @@ namespace Quanotra.CresusUpdater
 
 			var buffer = new StringBuilder ();
 			bool space = true;
-			bool xml = false;
+			bool quote = false;
 
 			for (int i = 0; i < data.Length; i++)
 			{
@@ -289,15 +289,15 @@ namespace Quanotra.CresusUpdater
 				{
 					// Quote parity tracks whether we are inside an attribute value, where
 					// separators must keep their surrounding spaces.
-					xml = !xml;
+					quote = !quote;
 				}
 
-				if ((!xml) && ((c == ',') ||
-							   (c == '/') ||
-							   (c == ';') ||
-							   (c == '<') ||
-							   (c == '=') ||
-							   (c == '>')))
+				if ((!quote) && ((c == ',') ||
+							     (c == '/') ||
+							     (c == ';') ||
+							     (c == '<') ||
+							     (c == '=') ||
+							     (c == '>')))
 				{
 					space = true;
 				}
