@@ -8,8 +8,8 @@ using Xunit;
 namespace CresusUpdater.Tests
 {
     /// <summary>
-    /// Job 6, in this process: the licence query against the stand-in, which always refuses, its
-    /// error paths, and the registry step behind the licence check.
+    /// CaaS mode, in this process: the licence query against the stand-in, which always refuses,
+    /// its error paths, and the registry step behind the licence check.
     /// </summary>
     public class CaasTests
     {

@@ -4,7 +4,7 @@ using Xunit;
 namespace CresusUpdater.Tests
 {
     /// <summary>
-    /// Jobs 8 and 9: German, and the restart from a temp copy.
+    /// German, and the restart from a temp copy.
     /// </summary>
     public class CopyAndLanguageTests
     {

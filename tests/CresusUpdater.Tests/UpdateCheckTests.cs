@@ -4,7 +4,8 @@ using Xunit;
 namespace CresusUpdater.Tests
 {
     /// <summary>
-    /// Jobs 1 to 5 and 7, each through the start command against the stand-in server.
+    /// The update check, the window, the news page, the server's messages, telemetry and the
+    /// single instance, each through the start command against the stand-in server.
     /// </summary>
     public class UpdateCheckTests
     {
